@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Text;
@@ -114,7 +115,7 @@ namespace elneVik
                 // any of its data is read.
                 if (zipEntry.Version > zipEntry.VersionMadeBy)
                 {
-                    zipEntry.Version = zipEntry.VersionMadeBy;
+                    typeof(ZipEntry).GetField("versionToExtract", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(zipEntry, (UInt16)zipEntry.VersionMadeBy);
                 }
 
                 using (MemoryStream streamWriter = new MemoryStream())
@@ -215,9 +216,7 @@ namespace elneVik
             // load XML from FWDictionary data
             try
             {
-                // Read runs before the flag is tested, so after the closing dict one more node is
-                // consumed and never examined by this loop or its caller.
-                while ((reader.Read()) && (!readingFinished))
+                while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
                     XmlNodeType iNodeID = reader.NodeType;
@@ -308,8 +307,7 @@ namespace elneVik
             // read XML
             try
             {
-                // As in ReadDevicesDict, one node past the closing dict is consumed.
-                while ((reader.Read()) && (!readingFinished))
+                while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
                     XmlNodeType iNodeID = reader.NodeType;
@@ -395,7 +393,7 @@ namespace elneVik
             // read XML
             try
             {
-                while ((reader.Read()) && (!readingFinished))
+                while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
                     XmlNodeType iNodeID = reader.NodeType;

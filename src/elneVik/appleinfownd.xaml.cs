@@ -43,7 +43,7 @@ namespace elneVik
 								// entry, before any of its data is read.
 								if (theEntry.Version > theEntry.VersionMadeBy)
 								{
-									theEntry.Version = theEntry.VersionMadeBy;
+									typeof(ZipEntry).GetField("versionToExtract", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(theEntry, (UInt16)theEntry.VersionMadeBy);
 								}
 								byte[] fileData = new byte[4096];
 								int bytesRead = 0;
