@@ -111,7 +111,7 @@ namespace elneVik
         /// Makes a new client and timer each time; on resume startPoint is the byte offset saved at
         /// pause.
         /// </summary>
-        private void BeginDownload(int startPoint)
+        private void BeginDownload(long startPoint)
         {
             m_DownloadClient = new DownloadClient();
             m_DownloadClient.Complete += new EventHandler(this.Completed);
@@ -289,8 +289,7 @@ namespace elneVik
                 img.Source = this.m_BmpPause;
                 this.btnPauseResume.Content = img;
                 this.btnPauseResume.ToolTip = "Pause downloading";
-                // Convert.ToInt32 throws once the saved offset is above int.MaxValue, about 2 GB.
-                this.BeginDownload(Convert.ToInt32(this.m_ReceivedBytes));
+                this.BeginDownload(this.m_ReceivedBytes);
             }
             else
             {
