@@ -101,6 +101,13 @@ namespace elneVik
             wnd.ShowDialog();
         }
 
+        private void btnDevices_Click(object sender, RoutedEventArgs e)
+        {
+            ShowDeviceWnd wnd = new ShowDeviceWnd();
+            wnd.Owner = this;
+            wnd.ShowDialog();
+        }
+
         private void btnAbout_Click(object sender, RoutedEventArgs e)
         {
             CreditsWnd wnd = new CreditsWnd();
