@@ -231,7 +231,7 @@ namespace elneVik
                     result_sha1 = BitConverter.ToString(hash).Replace("-", "").ToLower();
                     if (result_sha1 != FileSHA1)
                     {
-                        System.Windows.Forms.MessageBox.Show("SHA1 verification failed. Firmware may be corrupted.\nPlease, re-download again.", "Firmware verification failed", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question, System.Windows.Forms.MessageBoxDefaultButton.Button1);
+                        System.Windows.Forms.MessageBox.Show("SHA1 verification failed. Firmware may be corrupted.\nPlease, re-download again.", "Firmware verification failed", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     }
                     else
                     {
@@ -298,9 +298,10 @@ namespace elneVik
                 this.btnPauseResume.Content = img;
                 this.btnPauseResume.ToolTip = "Resume downloading";
                 // Cleared so the Cancelled handler treats this as a pause and does not delete the
-                // file.
+                // file. A transfer that failed has no client left to stop.
                 m_Canceled = false;
-                m_DownloadClient.Cancel();
+                if (m_DownloadClient != null)
+                    m_DownloadClient.Cancel();
             }
         }
 

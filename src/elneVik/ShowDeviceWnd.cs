@@ -89,7 +89,8 @@ namespace elneVik
         private void treeDevices_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             var tvi = e.NewValue as TreeViewItem;
-            if(tvi != null)
+            // The XAML root item carries no device in its Tag and leaves the panels as they are.
+            if(tvi != null && tvi.Tag is iDeviceInfo)
             {
                 var di = (iDeviceInfo)tvi.Tag;
 
@@ -104,7 +105,9 @@ namespace elneVik
                 // Family is set only here, on selection; InitScreenTab and the screenshot button
                 // read it.
                 di.Family = DeviceRecognizer.RecognizeDeviceFamily(desc.Family);
-                imgDevice.Source = (ImageSource)FilesCache.Instance.GetDeviceImage(desc.Images[di.HWColorStr]);
+                // A colour that the descriptions do not name, or none, shows the black picture.
+                string color = (di.HWColorStr != null && desc.Images.ContainsKey(di.HWColorStr)) ? di.HWColorStr : "black";
+                imgDevice.Source = (ImageSource)FilesCache.Instance.GetDeviceImage(desc.Images[color]);
             }
         }
 
@@ -112,8 +115,8 @@ namespace elneVik
         {
             this.SelectedDevice     = di;
             txtDevName.Text         = di.Name;
-            // Whole and remainder parts of a division by 1024, e.g. 15258 gives "14.922 GB".
-            txtDevCapacity.Text     = string.Format("{0}.{1} GB", di.TotalCapacity / 1024, di.TotalCapacity % 1024);
+            // Megabytes divided by 1024 with two decimals, e.g. 15258 gives "14.90 GB".
+            txtDevCapacity.Text     = string.Format("{0:0.00} GB", di.TotalCapacity / 1024.0);
             txtDevFWV.Text          = di.Firmware;
             txtDevSN.Text           = di.SerialNumber;
             txtDevPN.Text           = di.PhoneNumber;
@@ -136,12 +139,12 @@ namespace elneVik
         private void FillDeviceSpaceBar(iDeviceInfo di)
         {
             var Filled          = di.TotalCapacity - di.FreeSpace;
-            // Percentage used, e.g. 16384 total and 4096 free gives 75. A TotalCapacity of 0 makes
-            // this NaN.
-            pbrDevCapacity.Value    = (double)Filled / (double)di.TotalCapacity * 100.0;
-            txtBarCapacity.Text     = string.Format("Capacity: {0}.{1} GB", di.TotalCapacity / 1024, di.TotalCapacity % 1024);
-            txtBarFilled.Text       = string.Format("Filled: {0}.{1} GB", Filled / 1024, Filled % 1024);
-            txtBarFree.Text         = string.Format("Free: {0}.{1} GB", di.FreeSpace / 1024, di.FreeSpace % 1024);
+            // Percentage used, e.g. 16384 total and 4096 free gives 75; 0 where the capacity could
+            // not be read, since the bar refuses NaN.
+            pbrDevCapacity.Value    = di.TotalCapacity == 0 ? 0 : (double)Filled / (double)di.TotalCapacity * 100.0;
+            txtBarCapacity.Text     = string.Format("Capacity: {0:0.00} GB", di.TotalCapacity / 1024.0);
+            txtBarFilled.Text       = string.Format("Filled: {0:0.00} GB", Filled / 1024.0);
+            txtBarFree.Text         = string.Format("Free: {0:0.00} GB", di.FreeSpace / 1024.0);
         }
 
         private void txtTextBlock_Common_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
