@@ -11,6 +11,10 @@ namespace libimobiledevice
     {
         const string LibiMobileDevice = "libimobiledevice.dll";
         const string LibPlist = "libplist.dll";
+        /// <summary>
+        /// The C runtime that the two DLLs allocate with; their strings and lists are freed here.
+        /// </summary>
+        const string LibC = "msvcrt.dll";
 
         /// <summary>
         /// Node types as libplist numbers them.
@@ -73,6 +77,8 @@ namespace libimobiledevice
         public static extern short house_arrest_send_command(IntPtr client, string command, string appid);
         [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
         public static extern short house_arrest_get_result(IntPtr client, out IntPtr dict);
+        [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
+        public static extern short house_arrest_client_free(IntPtr client);
         #endregion
 
         #region installation_proxy
@@ -101,6 +107,8 @@ namespace libimobiledevice
         [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
         public static extern short sbservices_get_icon_pngdata(IntPtr client, string bundleId, out IntPtr pngdata, out ulong size);
         [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
+        public static extern short sbservices_client_free(IntPtr client);
+        [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
         public static extern short screenshotr_client_new(IntPtr device, ushort port, out IntPtr client);
         [DllImport(LibiMobileDevice, CallingConvention = CallingConvention.Cdecl)]
         public static extern short screenshotr_take_screenshot(IntPtr client, out IntPtr imgdata, out ulong size);
@@ -121,6 +129,11 @@ namespace libimobiledevice
         public static extern void plist_get_string_val(IntPtr node, out IntPtr val);
         [DllImport(LibPlist, CallingConvention = CallingConvention.Cdecl)]
         public static extern void plist_free(IntPtr plist);
+        #endregion
+
+        #region C runtime
+        [DllImport(LibC, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void free(IntPtr ptr);
         #endregion
     }
 }

@@ -70,11 +70,13 @@ namespace libimobiledevice
         private lockdownd lock_service;
         private bool need_close_lockdown;
         private IntPtr afcClient = IntPtr.Zero;
+        private IntPtr houseArrest = IntPtr.Zero;
 
         private elneVik.ProgressDialog.ProgressDialog m_ProgressDialog;
         private ProgressParams m_ProgressParams;
         private uint m_ProgressValue;
         private bool UserCancelledCopyFile;
+        private System.Threading.Thread m_CopyThread;
         /// <summary>
         /// Values are stored here before the worker thread starts and are only read by that thread.
         /// </summary>
@@ -108,16 +110,19 @@ namespace libimobiledevice
             dirContent = new List<FileInfo>();
             if (ret == 0)
             {
+                IntPtr listStart = availFiles;
                 bool found;
                 do
                 {
                     found = false;
                     // The native listing is an array of C string pointers ending in a null
-                    // pointer, walked one IntPtr.Size step at a time.
+                    // pointer, walked one IntPtr.Size step at a time; each string and then the
+                    // array are freed.
                     IntPtr fileName = (IntPtr)Marshal.PtrToStructure(availFiles, typeof(IntPtr));
                     if (fileName != IntPtr.Zero)
                     {
                         string fileNameSt = Utils.MarshalNativeUTF8StrManaged(fileName);
+                        External.free(fileName);
                         // "." is always skipped; ".." is kept only when includeOutDir is set.
                         if (fileNameSt != ".")
                             if (includeOutDir || fileNameSt != "..")
@@ -130,6 +135,7 @@ namespace libimobiledevice
                         found = true;
                     }
                 } while (found);
+                External.free(listStart);
                 // True only when the directory read succeeded; dirContent is never null, and is
                 // empty on failure.
                 ret1 = true;
@@ -147,6 +153,7 @@ namespace libimobiledevice
             // defaults.
             if (ret == 0)
             {
+                IntPtr infoStart = allInfo;
                 string propName = string.Empty;
                 string propVal = string.Empty;
                 int i = 0;
@@ -156,7 +163,7 @@ namespace libimobiledevice
                     found = false;
                     // The native result is a flat array of C strings ending in a null pointer,
                     // alternating key and value: even i reads a key, odd i reads its value.
-                    // Unknown keys are ignored.
+                    // Unknown keys are ignored. Each string and then the array are freed.
                     IntPtr propPtr = (IntPtr)Marshal.PtrToStructure(allInfo, typeof(IntPtr));
                     if (propPtr != IntPtr.Zero)
                     {
@@ -184,11 +191,13 @@ namespace libimobiledevice
                                     break;
                             }
                         }
+                        External.free(propPtr);
                         allInfo += IntPtr.Size;
                         found = true;
                     }
                     i++;
                 } while (found);
+                External.free(infoStart);
             }
         }
         public FileSystemClient(device dev, lockdownd _lockdown = null)
@@ -246,17 +255,17 @@ namespace libimobiledevice
             ushort port = 0;
             if (lock_service.start_service("com.apple.mobile.house_arrest", out port) == lockdownd.lockdown_error.LOCKDOWN_E_SUCCESS)
             {
-                IntPtr house_arrest;
-                if (External.house_arrest_client_new(dev.ToPointer(), port, out house_arrest) == 0)
-                    if (External.house_arrest_send_command(house_arrest, "VendContainer", appId) == 0)
+                // Kept until the finalizer: the afc client made from it uses its connection.
+                if (External.house_arrest_client_new(dev.ToPointer(), port, out houseArrest) == 0)
+                    if (External.house_arrest_send_command(houseArrest, "VendContainer", appId) == 0)
                     {
                         IntPtr err;
-                        if (External.house_arrest_get_result(house_arrest, out err) == 0)
+                        if (External.house_arrest_get_result(houseArrest, out err) == 0)
                         {
                             // afcClient is created only when the result dictionary has no "Error"
                             // key; otherwise it stays IntPtr.Zero.
                             if (IntPtr.Zero == External.plist_dict_get_item (err, "Error"))
-                                External.afc_client_new_from_house_arrest_client(house_arrest, out afcClient);
+                                External.afc_client_new_from_house_arrest_client(houseArrest, out afcClient);
                             External.plist_free(err);
                         }
                     }
@@ -266,6 +275,8 @@ namespace libimobiledevice
         {
             if (afcClient != IntPtr.Zero)
                 External.afc_client_free(afcClient);
+            if (houseArrest != IntPtr.Zero)
+                External.house_arrest_client_free(houseArrest);
             if(null != lock_service)
                 if (need_close_lockdown)
                     lock_service.close();
@@ -276,7 +287,8 @@ namespace libimobiledevice
             // Cleared first so a cancel from an earlier copy does not carry over.
             UserCancelledCopyFile = false;
             ShowProgressDialog(ownerWnd, "ipswDownloader", "Copying file...", "Please wait a few seconds", srcFilePath, dstFilePath);
-            System.Threading.Thread.Sleep(20);
+            // The copy's end is waited for, so the cancel state it leaves is read complete.
+            m_CopyThread.Join();
             return UserCancelledCopyFile;
         }
         private void ShowProgressDialog(IntPtr ownerWnd, string title, string line1, string line2, string srcFile, string dstFile)
@@ -290,10 +302,9 @@ namespace libimobiledevice
             m_ProgressParams.dstFilePath = dstFile;
             m_ProgressParams.startValue = 0;
             m_ProgressValue = 0;
-            // The dialog and the copy run together on a new thread, so the calling thread is not
-            // blocked.
-            System.Threading.Thread t = new System.Threading.Thread(this.IntProgressFunc);
-            t.Start();
+            // The dialog and the copy run together on a new thread, which SaveFile waits for.
+            m_CopyThread = new System.Threading.Thread(this.IntProgressFunc);
+            m_CopyThread.Start();
         }
         private void SetProgressDialogValue(uint value)
         {
@@ -338,7 +349,7 @@ namespace libimobiledevice
                     {
                         uint oneMegaBuffCopied;
                         uint oneMegaBuffToCopy = buffSize;
-                        if (oneMegaBuffToCopy > (uint)bytesToCopy)
+                        if (oneMegaBuffToCopy > bytesToCopy)
                             oneMegaBuffToCopy = (uint)bytesToCopy;
                         // The remaining count drops before the read. A short read or any error
                         // ends the loop, and the chunk that failed is not written.
@@ -353,10 +364,10 @@ namespace libimobiledevice
                         if (curProgress != m_ProgressDialog.Value)
                             m_ProgressDialog.Value = curProgress;
                     } while (bytesToCopy > 0 && !m_ProgressDialog.HasUserCancelled);
-                    External.afc_file_close(afcClient, fdSrc);
                 }
                 finally
                 {
+                    External.afc_file_close(afcClient, fdSrc);
                     if (stDst != null)
                         stDst.Dispose();
                 }

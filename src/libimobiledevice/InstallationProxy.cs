@@ -12,8 +12,8 @@ using System.IO;
 namespace libimobiledevice
 {
     /// <summary>
-    /// Wraps the device's installation proxy and springboard services clients; Close frees the
-    /// installation proxy client and the lockdown session, never the springboard services client.
+    /// Wraps the device's installation proxy and springboard services clients; Close frees both
+    /// clients and the lockdown session.
     /// </summary>
     public class InstallationProxy
     {
@@ -89,6 +89,11 @@ namespace libimobiledevice
                 External.instproxy_client_free(instpClient);
                 instpClient = IntPtr.Zero;
             }
+            if (sbsClient != IntPtr.Zero)
+            {
+                External.sbservices_client_free(sbsClient);
+                sbsClient = IntPtr.Zero;
+            }
             if (lock_service != null)
             {
                 lock_service.close();
@@ -143,6 +148,7 @@ namespace libimobiledevice
                                 byte[] managedData = new byte[outdata_sz];
                                 // The cast to int limits an icon copy to int.MaxValue bytes.
                                 System.Runtime.InteropServices.Marshal.Copy(native_data, managedData, 0, (int)outdata_sz);
+                                External.free(native_data);
                                 // The bytes are cached first and then read back through the cache,
                                 // so the image comes in the same form as a cache hit.
                                 FilesCache.Instance.CacheAppIcon(info.AppID, managedData);
@@ -176,7 +182,8 @@ namespace libimobiledevice
             {
                 External.plist_get_string_val(val_node, out ptrVal);
                 result = (Utils.MarshalNativeUTF8StrManaged(ptrVal));
-                External.plist_free(val_node);
+                // The node belongs to the browse result, freed with it; only the string copy is ours.
+                External.free(ptrVal);
             }
             return result;
         }
