@@ -42,7 +42,7 @@ namespace elneVik
         bool m_IsPaused = false;
         BitmapImage m_BmpResume;
         BitmapImage m_BmpPause;
-        object m_Win7TasbBar = null;
+        ITaskbarList4 m_Win7TaskBar = null;
 
 
         public string DownloadUrl { get; set; }
@@ -78,8 +78,8 @@ namespace elneVik
             // helpers check the same condition before using it.
             if (RunningOnWin7)
             {
-                this.m_Win7TasbBar = (ITaskbarList4)new CTaskbarList();
-                ((ITaskbarList4)m_Win7TasbBar).HrInit();
+                this.m_Win7TaskBar = (ITaskbarList4)new CTaskbarList();
+                m_Win7TaskBar.HrInit();
                 SetTaskBarStatus(TaskbarProgressBarStatus.NoProgress);
             }
 
@@ -220,7 +220,7 @@ namespace elneVik
             // Uses the checkbox state directly, not NeedVerify.
             if (this.chbCheckFile.IsChecked == true)
             {
-                string result_sha1 = string.Empty; ;
+                string result_sha1 = string.Empty;
                 FileStream fs = new System.IO.FileStream(SaveFilePath, FileMode.Open, FileAccess.Read);
                 try
                 {
@@ -319,13 +319,13 @@ namespace elneVik
         private void SetTaskBarProgress(int progress)
         {
             if (RunningOnWin7)
-                ((ITaskbarList4)m_Win7TasbBar).SetProgressValue(new System.Windows.Interop.WindowInteropHelper(this).Handle, Convert.ToUInt32(progress), Convert.ToUInt32(100));
+                m_Win7TaskBar.SetProgressValue(new System.Windows.Interop.WindowInteropHelper(this).Handle, Convert.ToUInt32(progress), 100);
         }
 
         private void SetTaskBarStatus(TaskbarProgressBarStatus status)
         {
             if (RunningOnWin7)
-                ((ITaskbarList4)m_Win7TasbBar).SetProgressState(new System.Windows.Interop.WindowInteropHelper(this).Handle, status);
+                m_Win7TaskBar.SetProgressState(new System.Windows.Interop.WindowInteropHelper(this).Handle, status);
         }
 
         private void chbCheckFile_Checked(object sender, RoutedEventArgs e)
