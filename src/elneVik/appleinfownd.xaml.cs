@@ -30,10 +30,10 @@ namespace elneVik
 			{
 				try
 				{
-					using (ZipInputStream ipswStream = new ZipInputStream(m_InfoStream))
+					using (ZipInputStream infoZipStream = new ZipInputStream(m_InfoStream))
 					{
 						ZipEntry theEntry = null;
-						while ((theEntry = ipswStream.GetNextEntry()) != null)
+						while ((theEntry = infoZipStream.GetNextEntry()) != null)
 						{
 							// Both separators are accepted, so archives with either path form
 							// match.
@@ -47,7 +47,7 @@ namespace elneVik
 								}
 								byte[] fileData = new byte[4096];
 								int bytesRead = 0;
-								while ((bytesRead = ipswStream.Read(fileData, 0, fileData.Length)) > 0)
+								while ((bytesRead = infoZipStream.Read(fileData, 0, fileData.Length)) > 0)
 								{
 									infoStream.Write(fileData, 0, bytesRead);
 								}
@@ -73,9 +73,9 @@ namespace elneVik
 		{
 			try
 			{
-				Uri ipswUri = new Uri(InfoUrl);
+				Uri infoUri = new Uri(InfoUrl);
 
-				HttpWebRequest infoRequest = WebRequest.Create(ipswUri) as HttpWebRequest;
+				HttpWebRequest infoRequest = WebRequest.Create(infoUri) as HttpWebRequest;
 				infoRequest.Method = "GET";
 				infoRequest.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
