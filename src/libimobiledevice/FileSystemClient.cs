@@ -104,11 +104,11 @@ namespace libimobiledevice
         }
         public bool CollectFilesInfo(string folderPath, out List<FileInfo> dirContent, bool includeOutDir = false)
         {
-            bool ret1 = false;
+            bool result = false;
             IntPtr availFiles;
             ret = (afc_error)External.afc_read_directory(afcClient, folderPath, out availFiles);
             dirContent = new List<FileInfo>();
-            if (ret == 0)
+            if (ret == afc_error.AFC_E_SUCCESS)
             {
                 IntPtr listStart = availFiles;
                 bool found;
@@ -138,9 +138,9 @@ namespace libimobiledevice
                 External.free(listStart);
                 // True only when the directory read succeeded; dirContent is never null, and is
                 // empty on failure.
-                ret1 = true;
+                result = true;
             }
-            return ret1;
+            return result;
         }
 
         public void FillFileInfo(string parentFolder, string filePath, ref FileInfo fi)
@@ -151,7 +151,7 @@ namespace libimobiledevice
             ret = (afc_error)External.afc_get_file_info(afcClient, fi.Path, out allInfo);
             // On failure, fi keeps only Name and Path; Size, Time and IsDirectory stay at their
             // defaults.
-            if (ret == 0)
+            if (ret == afc_error.AFC_E_SUCCESS)
             {
                 IntPtr infoStart = allInfo;
                 string propName = string.Empty;
@@ -303,14 +303,14 @@ namespace libimobiledevice
             m_ProgressParams.startValue = 0;
             m_ProgressValue = 0;
             // The dialog and the copy run together on a new thread, which SaveFile waits for.
-            m_CopyThread = new System.Threading.Thread(this.IntProgressFunc);
+            m_CopyThread = new System.Threading.Thread(this.CopyFileWithProgress);
             m_CopyThread.Start();
         }
         private void SetProgressDialogValue(uint value)
         {
             m_ProgressValue = value;
         }
-        public void IntProgressFunc()
+        public void CopyFileWithProgress()
         {
             m_ProgressDialog = new elneVik.ProgressDialog.ProgressDialog(m_ProgressParams.parent);
             m_ProgressDialog.Title = m_ProgressParams.title;
@@ -329,8 +329,7 @@ namespace libimobiledevice
             // the path.
             FillFileInfo("", m_ProgressParams.srcFilePath, ref srcFI);
             ulong fdSrc;
-            // Mode 1 is AFC_FOPEN_RDONLY.
-            afc_error err = (afc_error)External.afc_file_open(afcClient, m_ProgressParams.srcFilePath, 1, out fdSrc);
+            afc_error err = (afc_error)External.afc_file_open(afcClient, m_ProgressParams.srcFilePath, (uint)afc_file_mode.AFC_FOPEN_RDONLY, out fdSrc);
             if (err == afc_error.AFC_E_SUCCESS)
             {
                 FileStream stDst = new FileStream(m_ProgressParams.dstFilePath, FileMode.Create, FileAccess.Write);
@@ -344,20 +343,20 @@ namespace libimobiledevice
                         buffSize = 1024 * 1024; // 1 MB
                     else if (bytesToCopy > 5 * 1024 * 1024)
                         buffSize = 512 * 1024; // 512 KB
-                    byte[] oneMegaBuff = new byte[buffSize];
+                    byte[] chunk = new byte[buffSize];
                     do
                     {
-                        uint oneMegaBuffCopied;
-                        uint oneMegaBuffToCopy = buffSize;
-                        if (oneMegaBuffToCopy > bytesToCopy)
-                            oneMegaBuffToCopy = (uint)bytesToCopy;
+                        uint chunkCopied;
+                        uint chunkToCopy = buffSize;
+                        if (chunkToCopy > bytesToCopy)
+                            chunkToCopy = (uint)bytesToCopy;
                         // The remaining count drops before the read. A short read or any error
                         // ends the loop, and the chunk that failed is not written.
-                        bytesToCopy -= oneMegaBuffToCopy;
-                        err = (afc_error)External.afc_file_read(afcClient, fdSrc, oneMegaBuff, oneMegaBuffToCopy, out oneMegaBuffCopied);
-                        if (oneMegaBuffToCopy != oneMegaBuffCopied || err != afc_error.AFC_E_SUCCESS)
+                        bytesToCopy -= chunkToCopy;
+                        err = (afc_error)External.afc_file_read(afcClient, fdSrc, chunk, chunkToCopy, out chunkCopied);
+                        if (chunkToCopy != chunkCopied || err != afc_error.AFC_E_SUCCESS)
                             break;
-                        stDst.Write(oneMegaBuff, 0, (int)oneMegaBuffCopied);
+                        stDst.Write(chunk, 0, (int)chunkCopied);
                         // Percentage of bytes read so far, e.g. 3 MB of 8 MB gives 37. The dialog
                         // is only updated when this whole number changes.
                         uint curProgress = (uint)(((double)(srcFI.Size - bytesToCopy) / (double)srcFI.Size) * 100);

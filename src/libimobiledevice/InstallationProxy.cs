@@ -142,12 +142,12 @@ namespace libimobiledevice
                         {
                             IntPtr native_data = IntPtr.Zero;
                             UInt64 outdata_sz = 0;
-                            short ptr_result = External.sbservices_get_icon_pngdata(sbsClient, info.AppID, out native_data, out outdata_sz);
-                            if (ptr_result == 0)
+                            short icon_result = External.sbservices_get_icon_pngdata(sbsClient, info.AppID, out native_data, out outdata_sz);
+                            if (icon_result == 0)
                             {
                                 byte[] managedData = new byte[outdata_sz];
                                 // The cast to int limits an icon copy to int.MaxValue bytes.
-                                System.Runtime.InteropServices.Marshal.Copy(native_data, managedData, 0, (int)outdata_sz);
+                                Marshal.Copy(native_data, managedData, 0, (int)outdata_sz);
                                 External.free(native_data);
                                 // The bytes are cached first and then read back through the cache,
                                 // so the image comes in the same form as a cache hit.
@@ -181,7 +181,7 @@ namespace libimobiledevice
             if (val_node != IntPtr.Zero && External.plist_get_node_type(val_node) == External.plist_type.PLIST_STRING)
             {
                 External.plist_get_string_val(val_node, out ptrVal);
-                result = (Utils.MarshalNativeUTF8StrManaged(ptrVal));
+                result = Utils.MarshalNativeUTF8StrManaged(ptrVal);
                 // The node belongs to the browse result, freed with it; only the string copy is ours.
                 External.free(ptrVal);
             }
