@@ -69,8 +69,7 @@ namespace elneVik
             try
             {
                 // Create the web request  
-                Uri _url = new Uri(url);
-                HttpWebRequest request = WebRequest.Create(_url) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(new Uri(url)) as HttpWebRequest;
 
                 // Set type to GET  
                 request.Method = "GET";
@@ -183,9 +182,9 @@ namespace elneVik
                     while (reader.Read())
                     {
                         string sName = reader.Name;
-                        XmlNodeType iNodeID = reader.NodeType;
+                        XmlNodeType nodeType = reader.NodeType;
 
-                        if (iNodeID == XmlNodeType.Element)
+                        if (nodeType == XmlNodeType.Element)
                         {
                             if ("dict" == sName)
                             {
@@ -219,9 +218,9 @@ namespace elneVik
                 while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
-                    XmlNodeType iNodeID = reader.NodeType;
+                    XmlNodeType nodeType = reader.NodeType;
 
-                    switch (iNodeID)
+                    switch (nodeType)
                     {
                         case XmlNodeType.Element:
                             {
@@ -301,7 +300,7 @@ namespace elneVik
         /// </summary>
         private static void ReadFirmwares(ref XmlTextReader reader, ref iDevice device)
         {
-            FWInfo firmwares = null;
+            FWInfo firmware = null;
             bool readingFinished = false;
 
             // read XML
@@ -310,9 +309,9 @@ namespace elneVik
                 while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
-                    XmlNodeType iNodeID = reader.NodeType;
+                    XmlNodeType nodeType = reader.NodeType;
 
-                    switch (iNodeID)
+                    switch (nodeType)
                     {
                         case XmlNodeType.Element:
                             {
@@ -320,21 +319,21 @@ namespace elneVik
 
                                 if ("key" == sName)
                                 {
-                                    if (firmwares == null)
+                                    if (firmware == null)
                                     {
                                         // create new firmware
-                                        firmwares = new FWInfo();
+                                        firmware = new FWInfo();
                                     }
                                 }
                                 else if ("dict" == sName)
                                 {
                                     // ReadFWInfo fills this firmware in place and returns with the
                                     // reader past its dict.
-                                    ReadFWInfo(ref reader, ref firmwares);
+                                    ReadFWInfo(ref reader, ref firmware);
 
                                     // add firmware in device's firmwares list
-                                    device.firmwares.Add(firmwares);
-                                    firmwares = null;
+                                    device.firmwares.Add(firmware);
+                                    firmware = null;
                                 }
 
                                 #endregion
@@ -356,9 +355,9 @@ namespace elneVik
                             {
                                 #region "Text"
 
-                                if (firmwares != null)
+                                if (firmware != null)
                                 {
-                                    firmwares.name = reader.Value;
+                                    firmware.name = reader.Value;
                                 }
 
                                 #endregion
@@ -396,9 +395,9 @@ namespace elneVik
                 while ((!readingFinished) && (reader.Read()))
                 {
                     string sName = reader.Name;
-                    XmlNodeType iNodeID = reader.NodeType;
+                    XmlNodeType nodeType = reader.NodeType;
 
-                    switch (iNodeID)
+                    switch (nodeType)
                     {
                         case XmlNodeType.Element:
                             {

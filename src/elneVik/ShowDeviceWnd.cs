@@ -107,7 +107,7 @@ namespace elneVik
                 di.Family = DeviceRecognizer.RecognizeDeviceFamily(desc.Family);
                 // A colour that the descriptions do not name, or none, shows the black picture.
                 string color = (di.HWColorStr != null && desc.Images.ContainsKey(di.HWColorStr)) ? di.HWColorStr : "black";
-                imgDevice.Source = (ImageSource)FilesCache.Instance.GetDeviceImage(desc.Images[color]);
+                imgDevice.Source = FilesCache.Instance.GetDeviceImage(desc.Images[color]);
             }
         }
 
